@@ -118,7 +118,7 @@ namespace SydeRel
 
                             // The instance metadata service is reachable only from inside an Azure
                             // VM and requires the "Metadata: true" header.
-                            var r = JObject.Parse(client.DownloadString("http://169.254.169.254/metadata/instance?api-version=2018-10-01"));
+                            var r = JObject.Parse(client.DownloadString(GetConfigManagerItem("InstanceMetadataAddress", "http://169.254.169.254") + "/metadata/instance?api-version=2018-10-01"));
                             Uid = Guid.Parse((r["compute"]["vmId"]).ToString());
                             Name = (r["compute"]["name"]).ToString().ToUpper();
                             Location = (r["compute"]["location"]).ToString();
@@ -1354,6 +1354,14 @@ namespace SydeRel
                 Environment.Exit(-3);
             }
 
+            Run(args);
+        }
+
+        /// <summary>
+        /// Everything the agent does after the helper-signature check
+        /// </summary>
+        internal static void Run(string[] args)
+        {
             // Translate single "-" to "--" 
             for (int i = 0; i < args.Length; i++)
             {
@@ -1410,13 +1418,12 @@ namespace SydeRel
                 Configuration.SaveSettingsToRegistry();
             }
 
-            // Stop and start each act on the scheduled task and exit the process. They do not look
-            // up the same task path that Install registers.
+            // Stop and start each act on the scheduled task and exit the process.
             if (Configuration.EndScheduleTask)
             {
                 using (TaskService tasksrvc = new TaskService())
                 {
-                    var myTask = tasksrvc.GetTask(@"\ITPC-LogAnalyticAgent for RDS and Citrix");
+                    var myTask = tasksrvc.GetTask(@"\SYDELIX-LogAnalyticAgent for RDS and Citrix");
                     if (myTask != null)
                     {
                         Log.Info("Schedule task was found: SYDELIX-LogAnalyticAgent for RDS and Citrix");
@@ -1435,7 +1442,7 @@ namespace SydeRel
             {
                 using (TaskService tasksrvc = new TaskService())
                 {
-                    var myTask = tasksrvc.GetTask(@"\ITPC-LogAnalyticAgent for RDS and Citrix");
+                    var myTask = tasksrvc.GetTask(@"\SYDELIX-LogAnalyticAgent for RDS and Citrix");
                     if (myTask != null)
                     {
                         Log.Info("Schedule task was found: SYDELIX-LogAnalyticAgent for RDS and Citrix");

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using System.Net.NetworkInformation;
-using SydeRel.Crypto;
+using static Crypto;
 
 namespace SydeRel
 {

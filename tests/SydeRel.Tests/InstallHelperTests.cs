@@ -1,0 +1,98 @@
+using System;
+using System.Configuration.Install;
+using System.IO;
+using System.Linq;
+using InstallHelper;
+using Microsoft.Win32.TaskScheduler;
+using Xunit;
+
+namespace SydeRel.Tests
+{
+    public class InstallHelperTests
+    {
+        /// <summary>
+        /// The installer class's hooks, as installutil calls them
+        /// </summary>
+        private class Hooks : InstallerClass
+        {
+            public void BeforeUninstall() => OnBeforeUninstall(null);
+
+            public void AfterInstall() => OnAfterInstall(null);
+        }
+
+        /// <summary>
+        /// Runs a hook with the environment variable temp pointing at the sandbox; returns the install log's lines
+        /// </summary>
+        private static string[] InstallLog(Sandbox sandbox, Action hook)
+        {
+            var temp = Environment.GetEnvironmentVariable("temp");
+            Environment.SetEnvironmentVariable("temp", sandbox.Dir);
+            try
+            {
+                hook();
+                return File.ReadAllLines(sandbox.Dir + "\\Azure Monitor for WVD - Install.log").Select(n => n.Substring(n.IndexOf(' ')).Trim()).ToArray();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("temp", temp);
+            }
+        }
+
+        private static readonly string Version = typeof(InstallerClass).Assembly.GetName().Version.ToString();
+
+        [Fact]
+        public void BeforeUninstallStopsAndDeletesTheRunningTask()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                ScheduledTaskTests.RegisterLongRunningTask();
+                var task = new TaskService().GetTask(@"\" + ScheduledTaskTests.TaskName);
+                task.Run();
+                Assert.Equal(TaskState.Running, task.State);
+
+                var log = InstallLog(sandbox, () => new Hooks().BeforeUninstall());
+
+                Assert.Null(new TaskService().GetTask(@"\" + ScheduledTaskTests.TaskName));
+                Assert.Equal(new[]
+                {
+                    "Un-installation or update started - " + Version,
+                    "===========================================================================",
+                    "Check for schedule task: SYDELIX-LogAnalyticAgent for RDS and Citrix",
+                    "Schedule task was found: SYDELIX-LogAnalyticAgent for RDS and Citrix",
+                    "Removing task"
+                }, log);
+            }
+        }
+
+        [Fact]
+        public void BeforeUninstallWithoutTaskOnlyChecks()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                var log = InstallLog(sandbox, () => new Hooks().BeforeUninstall());
+
+                Assert.Equal(3, log.Length);
+                Assert.Equal("Check for schedule task: SYDELIX-LogAnalyticAgent for RDS and Citrix", log[2]);
+            }
+        }
+
+        [Fact]
+        public void AfterInstallLogsTheParameters()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                // Mono's InstallContext keeps the "/" in a key; the parameters are those Windows' installutil makes of /CustomerId=... /iCustomerId=...
+                var hooks = new Hooks { Context = new InstallContext() };
+                hooks.Context.Parameters["CustomerId"] = "workspace-from-setup";
+                hooks.Context.Parameters["iCustomerId"] = "workspace-typed-in";
+
+                var log = InstallLog(sandbox, () => hooks.AfterInstall());
+
+                Assert.Equal("Check parameters to configure the agent", log[0]);
+                Assert.Contains("customerid - workspace-from-setup", log);
+                Assert.Contains("icustomerid - workspace-typed-in", log);
+                Assert.Equal(new[] { "workspace-from-setup", "workspace-typed-in" }, log.Skip(log.Length - 2));
+            }
+        }
+    }
+}
