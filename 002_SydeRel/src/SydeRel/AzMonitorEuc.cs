@@ -1882,7 +1882,7 @@ namespace SydeRel
                         data.IOReadBytesPersec = (ulong)((ulong)((ulong)processPerformance["IOReadBytesPersec"] - (hasPrevious ? (ulong)(previousProcessPerformance["IOReadBytesPersec"]) : 0)) / (deltaSys * 1.0E-07));
                         data.IOReadOperationsPerSec = (ulong)((ulong)((ulong)processPerformance["IOReadOperationsPerSec"] - (hasPrevious ? (ulong)(previousProcessPerformance["IOReadOperationsPerSec"]) : 0)) / (deltaSys * 1.0E-07));
                         data.IOWriteBytesPerSec = (ulong)((ulong)((ulong)processPerformance["IOWriteBytesPerSec"] - (hasPrevious ? (ulong)(previousProcessPerformance["IOWriteBytesPerSec"]) : 0)) / (deltaSys * 1.0E-07));
-                        data.PageFaultsPersec = (uint)((uint)((uint)processPerformance["PageFaultsPersec"] - (hasPrevious ? (uint)(previousProcessPerformance["PageFaultsPersec"]) : 0)) / ((uint)deltaSys * 1.0E-07));
+                        data.PageFaultsPersec = (uint)((uint)((uint)processPerformance["PageFaultsPersec"] - (hasPrevious ? (uint)(previousProcessPerformance["PageFaultsPersec"]) : 0)) / (deltaSys * 1.0E-07));
                         data.PageFileBytes = (ulong)processPerformance["PageFileBytes"];
                         // CPU counters are also cumulative 100 ns ticks. Ticks over elapsed ticks,
                         // times 100, over the core count gives a share of the whole machine.
