@@ -15,9 +15,9 @@ namespace SydeRel.Tests
         /// </summary>
         private class Hooks : InstallerClass
         {
-            public void BeforeUninstall() => OnBeforeUninstall(null);
+            public void RunBeforeUninstall() => OnBeforeUninstall(null);
 
-            public void AfterInstall() => OnAfterInstall(null);
+            public void RunAfterInstall() => OnAfterInstall(null);
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace SydeRel.Tests
                 task.Run();
                 Assert.Equal(TaskState.Running, task.State);
 
-                var log = InstallLog(sandbox, () => new Hooks().BeforeUninstall());
+                var log = InstallLog(sandbox, () => new Hooks().RunBeforeUninstall());
 
                 Assert.Null(new TaskService().GetTask(@"\" + ScheduledTaskTests.TaskName));
                 Assert.Equal(new[]
@@ -69,7 +69,7 @@ namespace SydeRel.Tests
         {
             using (var sandbox = new Sandbox())
             {
-                var log = InstallLog(sandbox, () => new Hooks().BeforeUninstall());
+                var log = InstallLog(sandbox, () => new Hooks().RunBeforeUninstall());
 
                 Assert.Equal(3, log.Length);
                 Assert.Equal("Check for schedule task: SYDELIX-LogAnalyticAgent for RDS and Citrix", log[2]);
@@ -86,7 +86,7 @@ namespace SydeRel.Tests
                 hooks.Context.Parameters["CustomerId"] = "workspace-from-setup";
                 hooks.Context.Parameters["iCustomerId"] = "workspace-typed-in";
 
-                var log = InstallLog(sandbox, () => hooks.AfterInstall());
+                var log = InstallLog(sandbox, () => hooks.RunAfterInstall());
 
                 Assert.Equal("Check parameters to configure the agent", log[0]);
                 Assert.Contains("customerid - workspace-from-setup", log);
