@@ -107,19 +107,20 @@ namespace LogAnalyticsStandIn
             {
                 try
                 {
-                    Stream stream = client.GetStream();
-                    var head = ReadHead(stream);
-                    var host = "";
-                    if (head != null && head[0].StartsWith("CONNECT "))
+                    var network = client.GetStream();
+                    var head = ReadHead(network);
+                    if (head == null || !head[0].StartsWith("CONNECT "))
                     {
-                        host = head[0].Split(' ')[1].Split(':')[0];
-                        Write(stream, "HTTP/1.1 200 Connection established\r\n\r\n");
-                        var ssl = new SslStream(stream);
-                        ssl.AuthenticateAsServer(_certificate, false, SslProtocols.Tls12, false);
-                        stream = ssl;
-                        head = ReadHead(stream);
+                        // the agent reaches the workspace through its proxy settings only
+                        if (head != null) Reply(network, "405 Method Not Allowed");
+                        return;
                     }
 
+                    var host = head[0].Split(' ')[1].Split(':')[0];
+                    Write(network, "HTTP/1.1 200 Connection established\r\n\r\n");
+                    var stream = new SslStream(network);
+                    stream.AuthenticateAsServer(_certificate, false, SslProtocols.Tls12, false);
+                    head = ReadHead(stream);
                     while (head != null)
                     {
                         Answer(stream, head, host);
@@ -151,18 +152,17 @@ namespace LogAnalyticsStandIn
             }
 
             var request = head[0].Split(' ');
-            if (request[0] != "POST" || !new Uri(new Uri("https://" + host), request[1]).AbsolutePath.Equals("/api/logs", StringComparison.OrdinalIgnoreCase))
+            if (request[0] != "POST" || request[1].Split('?')[0] != "/api/logs")
             {
                 Reply(stream, "404 Not Found");
                 return;
             }
 
-            headers.TryGetValue("Host", out var hostHeader);
             headers.TryGetValue("Content-Type", out var contentType);
             headers.TryGetValue("x-ms-date", out var date);
             headers.TryGetValue("Authorization", out var authorization);
             headers.TryGetValue("Log-Type", out var logType);
-            var workspace = (host != "" ? host : hostHeader ?? "").Split('.')[0];
+            var workspace = host.Split('.')[0];
             string expected;
             using (var hmac = new HMACSHA256(_key))
             {
