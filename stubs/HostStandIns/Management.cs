@@ -60,9 +60,11 @@ namespace System.Management
                 case "win32_process":
                 case "win32_perfrawdata_perfproc_process":
                     var objects = new List<ManagementObject>();
+                    var processClass = className.ToLowerInvariant() == "win32_process";
+                    var bootTime = ProcFs.BootTimeUtc();
                     foreach (var process in Process.GetProcesses())
                     {
-                        var item = ProcessObject(process, className.ToLowerInvariant() == "win32_process");
+                        var item = ProcessObject(process, processClass, bootTime);
                         if (item != null) objects.Add(item);
                     }
                     return new ManagementObjectCollection(objects);
@@ -82,7 +84,7 @@ namespace System.Management
 
         private const ulong TicksPerClockTick = 100000; // 100-ns ticks per USER_HZ (100) tick
 
-        private static ManagementObject ProcessObject(Process process, bool processClass)
+        private static ManagementObject ProcessObject(Process process, bool processClass, DateTime bootTime)
         {
             var pid = process.Id;
             var stat = ProcFs.Stat(pid);
@@ -125,7 +127,7 @@ namespace System.Management
             ulong Get(Dictionary<string, ulong> values, string key) => values.TryGetValue(key, out var value) ? value : 0;
             var userTime = ulong.Parse(stat[11]) * TicksPerClockTick;
             var systemTime = ulong.Parse(stat[12]) * TicksPerClockTick;
-            var start = ProcFs.BootTimeUtc().AddSeconds(ulong.Parse(stat[19]) / 100.0);
+            var start = bootTime.AddSeconds(ulong.Parse(stat[19]) / 100.0);
             uint handles = 0;
             try
             {
