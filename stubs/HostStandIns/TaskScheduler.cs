@@ -116,7 +116,7 @@ namespace Microsoft.Win32.TaskScheduler
             File.WriteAllText(PathOf(name), JsonConvert.SerializeObject(this, Formatting.Indented));
         }
 
-        public bool IsRunning => ProcessId > 0 && ProcFs.StartTicks(ProcessId) == ProcessStartTicks;
+        public bool IsRunning => ProcessId > 0 && ProcessStartTicks != null && ProcFs.StartTicks(ProcessId) == ProcessStartTicks;
     }
 
     public class Task

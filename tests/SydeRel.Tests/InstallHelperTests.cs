@@ -1,5 +1,6 @@
 using System;
 using System.Configuration.Install;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using InstallHelper;
@@ -61,6 +62,47 @@ namespace SydeRel.Tests
                     "Schedule task was found: SYDELIX-LogAnalyticAgent for RDS and Citrix",
                     "Removing task"
                 }, log);
+            }
+        }
+
+        [Fact]
+        public void InstallStopsTheRunningTaskAndShowsTheMessageBox()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                ScheduledTaskTests.RegisterLongRunningTask();
+                var task = new TaskService().GetTask(@"\" + ScheduledTaskTests.TaskName);
+                task.Run();
+                var output = "";
+
+                // installutil on a display of its own; Return, sent once a second, closes the message box (its button is the window "OK")
+                var log = InstallLog(sandbox, () =>
+                {
+                    var start = new ProcessStartInfo("timeout", "60 xvfb-run -a sh -c 'mono /usr/lib/mono/4.5/installutil.exe InstallHelper.exe & pid=$!; " +
+                        "while kill -0 $pid 2>/dev/null; do sleep 1; xdotool search --onlyvisible --name ^OK$ >/dev/null && echo box shown && xdotool key Return; done'")
+                    {
+                        WorkingDirectory = Path.GetDirectoryName(Sandbox.Output("001_InstallHelper", "InstallHelper.exe")),
+                        UseShellExecute = false,
+                        RedirectStandardOutput = true
+                    };
+                    start.EnvironmentVariables["MONO_IOMAP"] = "all";
+                    var process = Process.Start(start);
+                    output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                });
+
+                Assert.Contains("box shown", output);
+                Assert.NotNull(new TaskService().GetTask(@"\" + ScheduledTaskTests.TaskName));
+                Assert.NotEqual(TaskState.Running, task.State);
+                Assert.Equal(new[]
+                {
+                    "Installation or update started - " + Version,
+                    "===========================================================================",
+                    "Check for schedule task: SYDELIX-LogAnalyticAgent for RDS and Citrix",
+                    "Schedule task was found: SYDELIX-LogAnalyticAgent for RDS and Citrix"
+                }, log.Take(4));
+                Assert.NotEmpty(log.Skip(4).TakeWhile(n => n == "Stopping task"));
+                Assert.Equal(new[] { "iiiiiiiiiiiiiiiiii" }, log.Skip(4).SkipWhile(n => n == "Stopping task"));
             }
         }
 

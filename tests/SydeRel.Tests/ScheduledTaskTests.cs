@@ -40,6 +40,20 @@ namespace SydeRel.Tests
         }
 
         [Fact]
+        public void InstallAndStartThenEndLeavesTheTaskRegisteredAndNotRunning()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                Assert.Equal(0, sandbox.Run("-i -c myworkspace -k c2VjcmV0"));
+                Assert.Equal(0, sandbox.Run("-e"));
+
+                var task = new TaskService().GetTask(@"\" + TaskName);
+                Assert.NotNull(task);
+                Sandbox.WaitFor(() => task.State != TaskState.Running, 10, "the task to stop");
+            }
+        }
+
+        [Fact]
         public void StartRunsTheTaskAndEndStopsIt()
         {
             using (var sandbox = new Sandbox())
