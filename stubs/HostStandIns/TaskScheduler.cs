@@ -116,6 +116,7 @@ namespace Microsoft.Win32.TaskScheduler
             File.WriteAllText(PathOf(name), JsonConvert.SerializeObject(this, Formatting.Indented));
         }
 
+        [JsonIgnore]
         public bool IsRunning => ProcessId > 0 && ProcessStartTicks != null && ProcFs.StartTicks(ProcessId) == ProcessStartTicks;
     }
 
