@@ -119,8 +119,8 @@ namespace InstallHelper
                 }
             }
 
-            // Shows a modal box, so installation blocks until a user closes it.
-            MessageBox.Show("MMMM3: " + Process.GetCurrentProcess().Id.ToString() + "   -   " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            // Writes the process id and version to installutil's output; nothing waits for a user.
+            Console.WriteLine("MMMM3: " + Process.GetCurrentProcess().Id.ToString() + "   -   " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
 
             LogToExternal("iiiiiiiiiiiiiiiiii");
             Context.LogMessage("The 'Install' method has been called  MMMMM");

@@ -19,11 +19,15 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public class PrincipalContext
+    public class PrincipalContext : IDisposable
     {
         public PrincipalContext(ContextType contextType)
         {
             throw new PrincipalServerDownException("The server could not be contacted: this machine is in no domain.");
+        }
+
+        public void Dispose()
+        {
         }
     }
 

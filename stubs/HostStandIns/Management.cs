@@ -7,6 +7,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using StandIns;
@@ -17,6 +18,18 @@ namespace System.Management
     {
         public ManagementException(string message) : base(message)
         {
+        }
+    }
+
+    public static class ManagementDateTimeConverter
+    {
+        /// <summary>
+        /// A WMI datetime (yyyyMMddHHmmss.ffffff, then the UTC offset in minutes, as "+060") in local time
+        /// </summary>
+        public static DateTime ToDateTime(string dmtfDate)
+        {
+            var time = DateTime.ParseExact(dmtfDate.Substring(0, 21), "yyyyMMddHHmmss.ffffff", CultureInfo.InvariantCulture);
+            return DateTime.SpecifyKind(time.AddMinutes(-int.Parse(dmtfDate.Substring(21), CultureInfo.InvariantCulture)), DateTimeKind.Utc).ToLocalTime();
         }
     }
 

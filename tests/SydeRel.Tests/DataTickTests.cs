@@ -7,6 +7,17 @@ namespace SydeRel.Tests
 {
     public class DataTickTests
     {
+        /// <summary>
+        /// Alice's entry in the IdentityStore cache, where the agent finds users when there is no domain
+        /// </summary>
+        private static void AliceInIdentityStore(Sandbox sandbox)
+        {
+            var identity = @"SOFTWARE\Microsoft\IdentityStore\Cache\S-1-5-18\IdentityCache\S-1-12-1-1111-2222";
+            sandbox.SetRegistry(identity, "SAMName", "alice");
+            sandbox.SetRegistry(identity, "ProviderName", "AzureAD");
+            sandbox.SetRegistry(identity, "UserName", "Alice@Contoso.com");
+        }
+
         [Fact]
         public void OneTickPostsSessionsProcessesPerformanceAndWorker()
         {
@@ -14,10 +25,7 @@ namespace SydeRel.Tests
             {
                 var process = sandbox.SessionProcess();
                 sandbox.Sessions(("Alice", "CONTOSO", process.Id), ("bob", "contoso", 2));
-                var identity = @"SOFTWARE\Microsoft\IdentityStore\Cache\S-1-5-18\IdentityCache\S-1-12-1-1111-2222";
-                sandbox.SetRegistry(identity, "SAMName", "alice");
-                sandbox.SetRegistry(identity, "ProviderName", "AzureAD");
-                sandbox.SetRegistry(identity, "UserName", "Alice@Contoso.com");
+                AliceInIdentityStore(sandbox);
 
                 var agent = sandbox.Start(sandbox.StartWorkspace());
                 Sandbox.WaitFor(() => sandbox.RecordsOf("SYDELIX_CTX_Worker").Any() && sandbox.RecordsOf("SYDELIX_CTX_Events").Count == 2, 60, "the tick");
@@ -77,6 +85,7 @@ namespace SydeRel.Tests
             {
                 var process = sandbox.SessionProcess();
                 sandbox.Sessions(("Alice", "CONTOSO", process.Id));
+                AliceInIdentityStore(sandbox);
                 Assert.Equal(0, sandbox.Run(sandbox.StartWorkspace() + " --ProcessesIgnoreSystem -x"));
 
                 var hashed = AzMonitorEuc.GetMd5Hash("Alice").ToLower();
@@ -84,6 +93,11 @@ namespace SydeRel.Tests
                 var processes = sandbox.RecordsOf("SYDELIX_CTX_Process");
                 Assert.Equal(process.Id, (int)processes.Single()["ProcessId"]);
                 Assert.Equal(hashed, (string)processes.Single()["UserName"]);
+
+                // the new session's user data is looked up under the account's own name, then hashed
+                var userData = sandbox.RecordsOf("SYDELIX_CTX_Events").Single(n => (string)n["EventType"] == "UserData");
+                Assert.Equal(AzMonitorEuc.GetMd5Hash("S-1-12-1-1111-2222"), (string)userData["Sid"]);
+                Assert.Equal(AzMonitorEuc.GetMd5Hash("alice@contoso.com"), (string)userData["Upn"]);
             }
         }
 

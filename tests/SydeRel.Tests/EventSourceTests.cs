@@ -34,7 +34,8 @@ namespace SydeRel.Tests
         [Fact]
         public void GroupPolicyEventsBecomeLogonEventsOfTheSession()
         {
-            using (var sandbox = new Sandbox())
+            // a host far east of UTC (UTC+13 in December), where local and UTC times differ by more than 9 hours
+            using (var sandbox = new Sandbox { TimeZone = "Pacific/Auckland" })
             {
                 var agent = StartAgent(sandbox, out _);
                 string activity = Guid.NewGuid().ToString(), now = DateTime.UtcNow.ToString("o");

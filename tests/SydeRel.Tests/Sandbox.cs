@@ -39,6 +39,7 @@ namespace SydeRel.Tests
         public string Records => Path.Combine(Dir, "workspace");
         public string EventLogs => Path.Combine(Dir, "eventlog");
         public bool UseLocalEventLogs { get; set; }
+        public string TimeZone { get; set; }
         public string Log => File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
         public void ClearLog() => File.Delete(LogFile);
 
@@ -130,6 +131,7 @@ namespace SydeRel.Tests
                 // Mono's file event logs; at the process's end their finalizer may throw, so the exit code is not the agent's
                 start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + EventLogs;
             }
+            if (TimeZone != null) start.EnvironmentVariables["TZ"] = TimeZone;
             start.EnvironmentVariables["STANDIN_HOST_STATE"] = HostState;
             start.EnvironmentVariables["AGENT_CONFIG"] = _config ?? "";
             var process = Process.Start(start);

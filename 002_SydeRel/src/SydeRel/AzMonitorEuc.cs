@@ -375,12 +375,13 @@ namespace SydeRel
                         userData.DomainName = domainName;
                         userData.Upn = userName;
 
-                        var userPrincipal = new UserPrincipal(new PrincipalContext(ContextType.Domain))
+                        using var principalContext = new PrincipalContext(ContextType.Domain);
+                        var userPrincipal = new UserPrincipal(principalContext)
                         {
                             SamAccountName = userName
                         };
 
-                        var pS = new PrincipalSearcher(userPrincipal);
+                        using var pS = new PrincipalSearcher(userPrincipal);
 
                         var result = pS.FindOne();
                         if (result == null)
@@ -1193,7 +1194,7 @@ namespace SydeRel
                         }
                         // Stored activities are pruned only here, when the next 4001 event
                         // arrives.
-                        GpoActivityUsers.RemoveAll(n => n.TimeStamp < DateTime.Now.AddHours(-9));
+                        GpoActivityUsers.RemoveAll(n => n.TimeStamp < DateTime.UtcNow.AddHours(-9));
                     }
                     break;
                 case 5016: // GPO-User Aufruf FinishTime
@@ -2108,7 +2109,7 @@ namespace SydeRel
                         // long-running sessions.
                         if (date.AddMinutes(5) > DateTime.UtcNow)
                         {
-                            var userData = new UserData { DomainName = session.DomainName.ToLower(), UserName = session.UserName.ToLower(), DesktopGroup = _desktopGroup };
+                            var userData = new UserData { DomainName = session.DomainName.ToLower(), UserName = windowsSession.AccountName.ToLower(), DesktopGroup = _desktopGroup };
                             if (userData.GetDataFromSamAccount())
                             {
                                 if (Configuration.UseHashesInsteadUserNames)
@@ -2196,6 +2197,7 @@ namespace SydeRel
                                         // Every later match on session.UserName must use a name
                                         // converted the same way.
                                         session.UserName = _userAccounts.HashAndModifyUserName(rdpSessionData.UserName, rdpSessionData.DomainName);
+                                        session.AccountName = rdpSessionData.UserName;
                                         session.DomainName = rdpSessionData.DomainName;
                                         session.SessionId = rdpSessionData.SessionId;
                                         session.WindowStationName = rdpSessionData.WindowStationName;
@@ -2300,18 +2302,17 @@ namespace SydeRel
                                         {
                                             // Logon duration metrics
                                             var logonMetrics = logonMetricsPerSession.First();
-                                            // Citrix logon timings are WMI datetime strings. The
-                                            // "+0" is shortened so the offset fits the "z" pattern
-                                            // before parsing. A failure in any of the six values
-                                            // leaves all three durations null.
-                                            DateTime groupPolicyStartTime = DateTime.ParseExact(logonMetrics.Properties["GroupPolicyStart"].Value.ToString().Replace("+0", "+"), "yyyyMMddHHmmss.ffffffz", CultureInfo.InvariantCulture);
-                                            DateTime groupPolicyEndTime = DateTime.ParseExact(logonMetrics.Properties["GroupPolicyComplete"].Value.ToString().Replace("+0", "+"), "yyyyMMddHHmmss.ffffffz", CultureInfo.InvariantCulture);
+                                            // Citrix logon timings are WMI datetime strings, whose
+                                            // UTC offset is given in minutes. A failure in any of
+                                            // the six values leaves all three durations null.
+                                            DateTime groupPolicyStartTime = ManagementDateTimeConverter.ToDateTime(logonMetrics.Properties["GroupPolicyStart"].Value.ToString());
+                                            DateTime groupPolicyEndTime = ManagementDateTimeConverter.ToDateTime(logonMetrics.Properties["GroupPolicyComplete"].Value.ToString());
 
-                                            DateTime loginScriptStartTime = DateTime.ParseExact(logonMetrics.Properties["LogonScriptsStart"].Value.ToString().Replace("+0", "+"), "yyyyMMddHHmmss.ffffffz", CultureInfo.InvariantCulture);
-                                            DateTime loginScriptEndTime = DateTime.ParseExact(logonMetrics.Properties["LogonScriptsComplete"].Value.ToString().Replace("+0", "+"), "yyyyMMddHHmmss.ffffffz", CultureInfo.InvariantCulture);
+                                            DateTime loginScriptStartTime = ManagementDateTimeConverter.ToDateTime(logonMetrics.Properties["LogonScriptsStart"].Value.ToString());
+                                            DateTime loginScriptEndTime = ManagementDateTimeConverter.ToDateTime(logonMetrics.Properties["LogonScriptsComplete"].Value.ToString());
 
-                                            DateTime profileLoadStartTime = DateTime.ParseExact(logonMetrics.Properties["ProfileLoadStart"].Value.ToString().Replace("+0", "+"), "yyyyMMddHHmmss.ffffffz", CultureInfo.InvariantCulture);
-                                            DateTime profileLoadEndTime = DateTime.ParseExact(logonMetrics.Properties["ProfileLoaded"].Value.ToString().Replace("+0", "+"), "yyyyMMddHHmmss.ffffffz", CultureInfo.InvariantCulture);
+                                            DateTime profileLoadStartTime = ManagementDateTimeConverter.ToDateTime(logonMetrics.Properties["ProfileLoadStart"].Value.ToString());
+                                            DateTime profileLoadEndTime = ManagementDateTimeConverter.ToDateTime(logonMetrics.Properties["ProfileLoaded"].Value.ToString());
 
                                             session.LogonProfileLoadTime = (profileLoadEndTime - profileLoadStartTime).TotalSeconds;
                                             session.LogonLogonScriptExecTime = (loginScriptEndTime - loginScriptStartTime).TotalSeconds;

@@ -159,7 +159,7 @@ namespace SydeRel
             {
                 // Opens the key for writing, or creates it when absent; writing under HKLM needs
                 // administrative rights, and a failure is only logged by the catch below.
-                var key = Registry.LocalMachine.OpenSubKey(LocalRegistryPath, true) ?? Registry.LocalMachine.CreateSubKey(LocalRegistryPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                using var key = Registry.LocalMachine.OpenSubKey(LocalRegistryPath, true) ?? Registry.LocalMachine.CreateSubKey(LocalRegistryPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
 
                 key?.SetValue("CustomerId", CustomerId ?? "");
                 // Secrets are stored only in encrypted form under the "-Encrypted" value names
@@ -198,7 +198,7 @@ namespace SydeRel
             // Check the registry for local machine and read and overwrite the values loaded from the config file
             try
             {
-                var keyLocMachine = Registry.LocalMachine.OpenSubKey(LocalRegistryPath, false);
+                using var keyLocMachine = Registry.LocalMachine.OpenSubKey(LocalRegistryPath, false);
                 // The CustomerId default is the current value, so if the value is absent but
                 // CustomerId was given on the command line, this branch still runs and every field
                 // below falls back to its current value.
@@ -337,7 +337,7 @@ namespace SydeRel
             // Check the registry for local machine and read and overwrite the values loaded from the config file
             try
             {
-                var keyLocMachine = Registry.LocalMachine.OpenSubKey(LocalRegistryPath, false);
+                using var keyLocMachine = Registry.LocalMachine.OpenSubKey(LocalRegistryPath, false);
                 // 3 is used as a marker for a missing UseProxy value, so registry settings are
                 // applied only when both CustomerId and UseProxy were stored, which
                 // SaveSettingsToRegistry always writes together.

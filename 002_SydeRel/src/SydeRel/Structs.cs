@@ -43,6 +43,8 @@ namespace SydeRel
     public struct StWindowsSession
     {
         public string UserName;
+        // The user name as the session reports it, before conversion to UPN or hash
+        public string AccountName;
         public string DomainName;
         public int SessionId;
         public string WindowStationName;
