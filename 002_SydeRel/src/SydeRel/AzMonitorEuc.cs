@@ -393,7 +393,6 @@ namespace SydeRel
 
                         userData.Sid = result.Sid.ToString().ToUpper();
                         userData.Upn = result.UserPrincipalName.ToLower();
-                        pS.Dispose();
                         // Only lookups with a domain are cached. A domain-less lookup could match
                         // the wrong entry on the next call.
                         if (domainName != "")
