@@ -79,7 +79,7 @@ namespace SydeRel.Tests
                 {
                     var start = new ProcessStartInfo("timeout", "40 xvfb-run -a mono /usr/lib/mono/4.5/installutil.exe InstallHelper.exe")
                     {
-                        WorkingDirectory = Path.GetDirectoryName(Sandbox.Output("001_InstallHelper", "InstallHelper.exe")),
+                        WorkingDirectory = Path.GetDirectoryName(Sandbox.Output("InstallHelper", "InstallHelper.exe")),
                         UseShellExecute = false
                     };
                     start.EnvironmentVariables["MONO_IOMAP"] = "all";

@@ -23,7 +23,7 @@ namespace SydeRel.Tests
         {
             using (var sandbox = new Sandbox())
             {
-                Assert.Equal(253, sandbox.Run("-v", Sandbox.Output("002_SydeRel", "SydeRel.exe")));
+                Assert.Equal(253, sandbox.Run("-v", Sandbox.Output("SydeRel", "SydeRel.exe")));
                 Assert.Contains("Cannot validate SYDELIX-LogAnalyticsAgent-Helper.exe - exiting.", sandbox.Log);
             }
         }
