@@ -567,23 +567,23 @@ namespace SydeRel
                     {
                         if (!string.IsNullOrEmpty(_worker?.Tags))
                         {
-                            var tagstr = _worker.Tags.IndexOf(@"WVD.Path:", StringComparison.InvariantCultureIgnoreCase);
-                            if (tagstr > -1)
+                            var pathTagIndex = _worker.Tags.IndexOf(@"WVD.Path:", StringComparison.InvariantCultureIgnoreCase);
+                            if (pathTagIndex > -1)
                             {
                                 // Expects a tag like "WVD.Path:a\b\c;…". The part up to ";" is
                                 // split on "\". With three or more parts the result is first + "."
                                 // + third, for example "a\b\c" gives "a.c". With fewer parts it is
                                 // used as it is.
-                                var tagstr1 = _worker.Tags.Substring(tagstr).Replace(@"WVD.Path:", "");
-                                var tagstr2 = tagstr1.Split(';')[0];
-                                var tagstr3 = tagstr2.Split('\\');
-                                if (tagstr3.Length > 2)
+                                var pathTagValue = _worker.Tags.Substring(pathTagIndex).Replace(@"WVD.Path:", "");
+                                var hostPoolPath = pathTagValue.Split(';')[0];
+                                var components = hostPoolPath.Split('\\');
+                                if (components.Length > 2)
                                 {
-                                    _desktopGroup = tagstr3[0] + "." + tagstr3[2];
+                                    _desktopGroup = components[0] + "." + components[2];
                                 }
                                 else
                                 {
-                                    _desktopGroup = tagstr2;
+                                    _desktopGroup = hostPoolPath;
                                 }
 
                                 Log.Info("Get a WVD environment from VM tags with name:  " + _desktopGroup);
@@ -2953,15 +2953,15 @@ namespace SydeRel
                 }
             }
 
-            var result2 = "";
-            foreach (var ggcard in result)
+            var cardNames = "";
+            foreach (var card in result)
             {
-                result2 += GetCardNameFromLuid(ggcard) + ";";
+                cardNames += GetCardNameFromLuid(card) + ";";
             }
 
             // The detected card names are stored ";"-separated in the agent's registry key for
             // inspection.
-            Registry.LocalMachine.OpenSubKey(Configuration.LocalRegistryPath, true)?.SetValue("LastGpu-Cards", result2.TrimEnd(';'));
+            Registry.LocalMachine.OpenSubKey(Configuration.LocalRegistryPath, true)?.SetValue("LastGpu-Cards", cardNames.TrimEnd(';'));
             return result;
         }
 
@@ -3083,8 +3083,8 @@ namespace SydeRel
         {
             try
             {
-                var sidObj = (new SecurityIdentifier(sid)).Translate(typeof(NTAccount))?.ToString().ToLower();
-                return new Tuple<string, string>(sidObj.Split('\\')[0], sidObj.Split('\\')[1]);
+                var account = (new SecurityIdentifier(sid)).Translate(typeof(NTAccount))?.ToString().ToLower();
+                return new Tuple<string, string>(account.Split('\\')[0], account.Split('\\')[1]);
             }
             catch (Exception e)
             {
