@@ -407,8 +407,7 @@ namespace SydeRel
                         try
                         {
                             var subData = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\IdentityStore\Cache\S-1-5-18\IdentityCache");
-                            var subDataArray = subData.GetSubKeyNames();
-                            foreach (var sub in subDataArray)
+                            foreach (var sub in subData.GetSubKeyNames())
                             {
                                 var key = subData.OpenSubKey(sub);
                                 if (string.Equals(key.GetValue("SAMName") as string, userName, StringComparison.CurrentCultureIgnoreCase))
@@ -1087,10 +1086,6 @@ namespace SydeRel
                                                     llEvent.Duration = (time - llEvent.StartDateTime).TotalSeconds;
                                                     llEvent.Complete = true;
                                                     Log.Info(string.Format("{0} {1}: Trigger:{2} Type:{3} Event:{4} DurationInSeconds:{5}", llEvent.EndDateTime.ToString(), (Configuration.UseHashesInsteadUserNames) ? GetMd5Hash(llEvent.UserName) : llEvent.UserName, llEvent.Trigger, llEvent.EventType, llEvent.Event, llEvent.Duration));
-                                                    // LogonLogoffEvent is a class, so llEvent is already
-                                                    // the stored object. This assignment does not change
-                                                    // which object is stored.
-                                                    LogonLogoffEvents[indexLastEvent] = llEvent;
                                                 }
                                                 else
                                                 {
@@ -1151,8 +1146,7 @@ namespace SydeRel
                 var sess = q.FirstOrDefault();
                 // This must build the string exactly like the session hash in GetSessionsData so
                 // that events link to the uploaded sessions.
-                var hash = GetMd5Hash((sess.UserName + "|" + sess.DomainName + "|" + sess.SessionId + "|" + Environment.MachineName + "|" + sess.LoginTime).ToLower());
-                return hash;
+                return GetMd5Hash((sess.UserName + "|" + sess.DomainName + "|" + sess.SessionId + "|" + Environment.MachineName + "|" + sess.LoginTime).ToLower());
             }
 
             return null;
@@ -1207,7 +1201,7 @@ namespace SydeRel
                         {
                             if (e.Properties.Count > 2)
                             {
-                                var d = new LogonLogoffEvent
+                                var llEvent = new LogonLogoffEvent
                                 {
                                     EndDateTime = e.TimeCreated != null ? ((DateTime)e.TimeCreated).ToUniversalTime() : DateTime.UtcNow,
                                     UserName = t.Item1,
@@ -1220,7 +1214,6 @@ namespace SydeRel
                                     Duration = double.Parse(e.Properties[0].Value.ToString()) / 1000,
                                     Complete = true
                                 };
-                                var llEvent = d;
                                 // These events report only a duration, so start equals end. This
                                 // is what the age limits in UpdateData measure against.
                                 llEvent.StartDateTime = llEvent.EndDateTime;
@@ -1258,7 +1251,7 @@ namespace SydeRel
                                     }
                                 }
 
-                                var m = new LogonLogoffEvent
+                                var llEvent = new LogonLogoffEvent
                                 {
                                     EndDateTime = e.TimeCreated != null ? ((DateTime)e.TimeCreated).ToUniversalTime() : DateTime.UtcNow,
                                     UserName = t.Item1,
@@ -1271,7 +1264,6 @@ namespace SydeRel
                                     Duration = double.Parse(e.Properties[0].Value.ToString()),
                                     Complete = true
                                 };
-                                var llEvent = m;
                                 llEvent.StartDateTime = llEvent.EndDateTime;
 
                                 if (!string.IsNullOrEmpty(llEvent.UserName) && llEvent.UserName != "0")
@@ -1296,7 +1288,7 @@ namespace SydeRel
                                 t = UserNameDomainNameFromSam(principalSamName);
                                 if (principalSamName != null)
                                 {
-                                    var m = new LogonLogoffEvent
+                                    var llEvent = new LogonLogoffEvent
                                     {
                                         EndDateTime = e.TimeCreated != null ? ((DateTime)e.TimeCreated).ToUniversalTime() : DateTime.UtcNow,
                                         UserName = t.Item1,
@@ -1308,7 +1300,6 @@ namespace SydeRel
                                         Duration = double.Parse(e.Properties[1].Value.ToString()) / 1000,
                                         Complete = true
                                     };
-                                    var llEvent = m;
                                     llEvent.StartDateTime = llEvent.EndDateTime;
 
                                     if (!string.IsNullOrEmpty(principalSamName) && principalSamName != "0")
@@ -1798,14 +1789,14 @@ namespace SydeRel
         {
             string resultString;
             // A missing or empty app setting falls back to the default and logs a warning.
-            if (string.IsNullOrEmpty((string)ConfigurationManager.AppSettings[configManagerItemName]))
+            if (string.IsNullOrEmpty(ConfigurationManager.AppSettings[configManagerItemName]))
             {
                 Log.Warning("App.config doesn't contain a string for '" + configManagerItemName + "'. Using a default of '" + configManagerItemDefault + "'");
                 resultString = configManagerItemDefault;
             }
             else
             {
-                resultString = (string)ConfigurationManager.AppSettings[configManagerItemName];
+                resultString = ConfigurationManager.AppSettings[configManagerItemName];
             }
             return resultString;
         }
@@ -1875,14 +1866,14 @@ namespace SydeRel
                         // turns it into seconds. Example: 50,000,000 more bytes over deltaSys
                         // 50,000,000 (5 s) gives 10,000,000 bytes/s. Without a previous sample the
                         // whole counter is divided by the process lifetime instead.
-                        data.IODataBytesPersec = (ulong)((ulong)((ulong)processPerformance["IODataBytesPersec"] - (hasPrevious ? (ulong)(previousProcessPerformance["IODataBytesPersec"]) : 0)) / (deltaSys * 1.0E-07));
-                        data.IODataOperationsPersec = (ulong)((ulong)((ulong)processPerformance["IODataOperationsPersec"] - (hasPrevious ? (ulong)(previousProcessPerformance["IODataOperationsPersec"]) : 0)) / (deltaSys * 1.0E-07));
-                        data.IOOtherBytesPersec = (ulong)((ulong)((ulong)processPerformance["IOOtherBytesPersec"] - (hasPrevious ? (ulong)(previousProcessPerformance["IOOtherBytesPersec"]) : 0)) / (deltaSys * 1.0E-07));
-                        data.IOOtherOperationsPersec = (ulong)((ulong)((ulong)processPerformance["IOOtherOperationsPersec"] - (hasPrevious ? (ulong)(previousProcessPerformance["IOOtherOperationsPersec"]) : 0)) / (deltaSys * 1.0E-07));
-                        data.IOReadBytesPersec = (ulong)((ulong)((ulong)processPerformance["IOReadBytesPersec"] - (hasPrevious ? (ulong)(previousProcessPerformance["IOReadBytesPersec"]) : 0)) / (deltaSys * 1.0E-07));
-                        data.IOReadOperationsPerSec = (ulong)((ulong)((ulong)processPerformance["IOReadOperationsPerSec"] - (hasPrevious ? (ulong)(previousProcessPerformance["IOReadOperationsPerSec"]) : 0)) / (deltaSys * 1.0E-07));
-                        data.IOWriteBytesPerSec = (ulong)((ulong)((ulong)processPerformance["IOWriteBytesPerSec"] - (hasPrevious ? (ulong)(previousProcessPerformance["IOWriteBytesPerSec"]) : 0)) / (deltaSys * 1.0E-07));
-                        data.PageFaultsPersec = (uint)((uint)((uint)processPerformance["PageFaultsPersec"] - (hasPrevious ? (uint)(previousProcessPerformance["PageFaultsPersec"]) : 0)) / (deltaSys * 1.0E-07));
+                        data.IODataBytesPersec = (ulong)(((ulong)processPerformance["IODataBytesPersec"] - (hasPrevious ? (ulong)previousProcessPerformance["IODataBytesPersec"] : 0)) / (deltaSys * 1.0E-07));
+                        data.IODataOperationsPersec = (ulong)(((ulong)processPerformance["IODataOperationsPersec"] - (hasPrevious ? (ulong)previousProcessPerformance["IODataOperationsPersec"] : 0)) / (deltaSys * 1.0E-07));
+                        data.IOOtherBytesPersec = (ulong)(((ulong)processPerformance["IOOtherBytesPersec"] - (hasPrevious ? (ulong)previousProcessPerformance["IOOtherBytesPersec"] : 0)) / (deltaSys * 1.0E-07));
+                        data.IOOtherOperationsPersec = (ulong)(((ulong)processPerformance["IOOtherOperationsPersec"] - (hasPrevious ? (ulong)previousProcessPerformance["IOOtherOperationsPersec"] : 0)) / (deltaSys * 1.0E-07));
+                        data.IOReadBytesPersec = (ulong)(((ulong)processPerformance["IOReadBytesPersec"] - (hasPrevious ? (ulong)previousProcessPerformance["IOReadBytesPersec"] : 0)) / (deltaSys * 1.0E-07));
+                        data.IOReadOperationsPerSec = (ulong)(((ulong)processPerformance["IOReadOperationsPerSec"] - (hasPrevious ? (ulong)previousProcessPerformance["IOReadOperationsPerSec"] : 0)) / (deltaSys * 1.0E-07));
+                        data.IOWriteBytesPerSec = (ulong)(((ulong)processPerformance["IOWriteBytesPerSec"] - (hasPrevious ? (ulong)previousProcessPerformance["IOWriteBytesPerSec"] : 0)) / (deltaSys * 1.0E-07));
+                        data.PageFaultsPersec = (uint)(((uint)processPerformance["PageFaultsPersec"] - (hasPrevious ? (uint)previousProcessPerformance["PageFaultsPersec"] : 0)) / (deltaSys * 1.0E-07));
                         data.PageFileBytes = (ulong)processPerformance["PageFileBytes"];
                         // CPU counters are also cumulative 100 ns ticks. Ticks over elapsed ticks,
                         // times 100, over the core count gives a share of the whole machine.
@@ -2101,8 +2092,7 @@ namespace SydeRel
                     Log.Info("New session detected (" + session.SessionHash + " from " + session.ConnectTime + ")");
                     if (session.ConnectTime != null)
                     {
-                        var date = ((DateTime)session.ConnectTime);
-                        date = date.ToUniversalTime();
+                        var date = ((DateTime)session.ConnectTime).ToUniversalTime();
                         // User data is looked up and sent only for sessions that connected within
                         // the last 5 minutes. An agent restart then does not re-send data for
                         // long-running sessions.
@@ -2388,7 +2378,7 @@ namespace SydeRel
                 var classPath = new ManagementPath(wmiClass);
                 // Each WMI class read is limited to 7 seconds so a missing Citrix namespace does
                 // not stall the tick.
-                var getOptions = new ObjectGetOptions(null, System.TimeSpan.FromSeconds(7), true);
+                var getOptions = new ObjectGetOptions(null, TimeSpan.FromSeconds(7), true);
                 var managementClass = new ManagementClass(scope, classPath, getOptions);
                 managementCollection = managementClass.GetInstances();
             }
@@ -2601,9 +2591,8 @@ namespace SydeRel
                                                         // of the card that reported it.
                                                         if (d.GPU_TotalCommitted < data.value)
                                                         {
-                                                            var gpuCardNameTotalCommit = GetCardNameFromLuid(gpuCard);
                                                             d.GPU_TotalCommitted = (uint)data.value;
-                                                            d.GPU_Reported = gpuCardNameTotalCommit;
+                                                            d.GPU_Reported = GetCardNameFromLuid(gpuCard);
                                                         }
                                                     }
 
@@ -2611,9 +2600,8 @@ namespace SydeRel
                                                     {
                                                         if (d.GPU_Dedicated < data.value)
                                                         {
-                                                            var gpuCardNameDedicatedUsage = GetCardNameFromLuid(gpuCard);
                                                             d.GPU_Dedicated = (uint)data.value;
-                                                            d.GPU_Reported = gpuCardNameDedicatedUsage;
+                                                            d.GPU_Reported = GetCardNameFromLuid(gpuCard);
                                                         }
                                                     }
 
@@ -2621,9 +2609,8 @@ namespace SydeRel
                                                     {
                                                         if (d.GPU_SharedUsage < data.value)
                                                         {
-                                                            var gpuCardNameSharedUsage = GetCardNameFromLuid(gpuCard);
                                                             d.GPU_SharedUsage = (uint)data.value;
-                                                            d.GPU_Reported = gpuCardNameSharedUsage;
+                                                            d.GPU_Reported = GetCardNameFromLuid(gpuCard);
                                                         }
                                                     }
 
@@ -2904,7 +2891,7 @@ namespace SydeRel
 
             // The "0x" prefix is removed and the rest is parsed as hex. Example: "0x0000D1E7"
             // gives 53735, which is compared with AdapterLuid.
-            var luidHexNum = Int64.Parse(luidHex.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber);
+            var luidHexNum = Int64.Parse(luidHex.Replace("0x", ""), NumberStyles.HexNumber);
 
             var videoDevices = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\DirectX", false).GetSubKeyNames();
             foreach (var videoDevice in videoDevices)
@@ -2930,8 +2917,7 @@ namespace SydeRel
             var videoDevices = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\DirectX", false);
             if (videoDevices != null)
             {
-                var vd = videoDevices.GetSubKeyNames();
-                foreach (var videoDevice in vd)
+                foreach (var videoDevice in videoDevices.GetSubKeyNames())
                 {
                     var reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\DirectX\" + videoDevice, false);
                     var luid = (long)reg.GetValue("AdapterLuid");
@@ -2987,7 +2973,7 @@ namespace SydeRel
             Log.Info(string.Format("Sending data to {0} - Count {1}", logName, count));
             // "r" gives the RFC 1123 form in UTC, which is the date format the x-ms-date header
             // expects.
-            var now = System.DateTime.UtcNow.ToString("r");
+            var now = DateTime.UtcNow.ToString("r");
             // This is the Log Analytics shared-key string-to-sign: verb, content length, content
             // type, the x-ms-date header and the resource path, joined by newlines. The x-ms-date
             // header must carry exactly the same date string, so both are built from `now`.
@@ -3047,9 +3033,8 @@ namespace SydeRel
             try
             {
                 var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_ComputerSystem");
-                foreach (var o in searcher.Get())
+                foreach (ManagementObject obj in searcher.Get())
                 {
-                    var obj = (ManagementObject)o;
                     // When several instances are returned, the last one wins. On failure both
                     // values stay 0.
                     pysicalMemory = (ulong)obj["TotalPhysicalMemory"];
