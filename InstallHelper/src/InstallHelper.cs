@@ -6,7 +6,6 @@ using System.Configuration.Install;
 using System.ComponentModel;
 using System.IO;
 using Microsoft.Win32;
-using System.Windows.Forms;
 using Microsoft.Win32.TaskScheduler;
 using System.Reflection;
 
