@@ -213,16 +213,16 @@ namespace SydeRel
             public void ConnectToFile(string path)
             {
                 var currentlyObservedlogFile = GetNewestFile(path);
-                var biggestFileFromDate = currentlyObservedlogFile;
+                var newestLogFile = currentlyObservedlogFile;
 
-                if (biggestFileFromDate == null)
+                if (newestLogFile == null)
                 {
                     Log.Warning("Logreader: Cannot found log file " + path + ". Skipping some data.");
                 }
 
                 try
                 {
-                    while (biggestFileFromDate != null)
+                    while (newestLogFile != null)
                     {
                         // FileShare.ReadWrite lets the file be opened while the writing process
                         // still holds it open for writing.
@@ -243,14 +243,14 @@ namespace SydeRel
                                     // second. After about 11 polls it checks whether a newer file
                                     // matching the pattern exists. It stays in this loop while the
                                     // current file is still the newest.
-                                    while (sr.EndOfStream && biggestFileFromDate == currentlyObservedlogFile)
+                                    while (sr.EndOfStream && newestLogFile == currentlyObservedlogFile)
                                     {
                                         Thread.Sleep(1000);
                                         i++;
                                         if (i > 10)
                                         {
                                             i = 0;
-                                            biggestFileFromDate = GetNewestFile(path);
+                                            newestLogFile = GetNewestFile(path);
                                         }
                                     }
 
@@ -260,9 +260,9 @@ namespace SydeRel
 
                                     // On rotation the current reader is closed and the outer loop
                                     // reopens on the newest file from its start.
-                                    if (biggestFileFromDate != currentlyObservedlogFile)
+                                    if (newestLogFile != currentlyObservedlogFile)
                                     {
-                                        currentlyObservedlogFile = biggestFileFromDate;
+                                        currentlyObservedlogFile = newestLogFile;
                                         Log.Info("Logreader: New logfile to monitor is: " + currentlyObservedlogFile);
                                         break;
                                     }
